@@ -1,0 +1,6 @@
+using Microsoft.Office.Interop.Excel;
+
+namespace Tortador.Toolbox.Logic
+{
+    public delegate void RemoteChange(string message, string identifier);
+}
