@@ -737,7 +737,7 @@ namespace Tortador.Toolbox.Logic {
                 { "method", "get_product_type"},
                 { "payload", productTypeId }
             };
-            string remoteData = this.service.GetRemoteData("url");
+            string remoteData = this.service.GetRemoteData("tortador/remote_call.json", data);
             this.proxy.SetStatus(worksheet, null);
             if (remoteData == null || remoteData == "null") {
                 return null;
@@ -758,7 +758,7 @@ namespace Tortador.Toolbox.Logic {
                 { "method", "get_collection"},
                 { "payload", productCollectionId }
             };
-            string remoteData = this.service.GetRemoteData("url");
+            string remoteData = this.service.GetRemoteData("tortador/remote_call.json", data);
             this.proxy.SetStatus(worksheet, null);
             if (remoteData == null || remoteData == "null") {
                 return null;
@@ -780,7 +780,7 @@ namespace Tortador.Toolbox.Logic {
                 { "method", "get_style"},
                 { "payload", productStyleId }
             };
-            string remoteData = this.service.GetRemoteData("url");
+            string remoteData = this.service.GetRemoteData("tortador/remote_call.json", data);
             this.proxy.SetStatus(worksheet, null);
             if (remoteData == null || remoteData == "null") {
                 return null;
@@ -829,7 +829,7 @@ namespace Tortador.Toolbox.Logic {
                 { "method", "get_brand"},
                 { "payload", productBrandId }
             };
-            string remoteData = this.service.GetRemoteData("url");
+            string remoteData = this.service.GetRemoteData("tortador/remote_call.json", data);
             this.proxy.SetStatus(worksheet, null);
             if (remoteData == null || remoteData == "null") {
                 return null;
@@ -861,7 +861,7 @@ namespace Tortador.Toolbox.Logic {
                 { "method", "get_payment_type"},
                 { "payload", paymentTypeId }
             };
-            string remoteData = this.service.GetRemoteData("url");
+            string remoteData = this.service.GetRemoteData("tortador/remote_call.json", data);
             this.proxy.SetStatus(worksheet, null);
             if (remoteData == null || remoteData == "null") {
                 return null;
