@@ -181,9 +181,14 @@ namespace Tortador.Toolbox.Tests
             try
             {
                 WaitForPort(smtpPort);
+                this.Run("select B3", "set B3 100", "set B4 FT-2", "select A9", "set A9 5001", "click create-purchase");
                 this.Run("sheet Configurações (pt.hive)", "set B24 " + smtpPort, "sheet Facturas (pt.hive)", "click bug-report Ana|ana@tortador.example|Totals do not update");
-                string mail = File.ReadAllText(Directory.GetFiles(Path.Combine(maildir, "new"))[0]);
-                Assert.Contains("Totals do not update", mail);
+                string file = Directory.GetFiles(Path.Combine(maildir, "new"))[0];
+                string mail = File.ReadAllText(file);
+                Process decode = Process.Start(new ProcessStartInfo("python3", "-c \"import email, sys; print(email.message_from_file(open(sys.argv[1])).get_payload(0).get_payload(decode=True).decode())\" " + file) { UseShellExecute = false, RedirectStandardOutput = true });
+                string text = decode.StandardOutput.ReadToEnd();
+                Assert.Contains("Totals do not update", text);
+                Assert.Contains("Last exception caught:\nThe model is not valid\nstand-in server: /tortador/products.json", text);
                 Assert.Contains("filename=excel_addin_business_data_bug_report", mail);
             }
             finally

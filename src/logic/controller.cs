@@ -38,6 +38,7 @@ namespace Tortador.Toolbox.Logic {
             this.application = application;
             this.service = new Service(application);
             this.service.RemoteFinish = new RemoteChange(this.Service_RemoteFinish);
+            this.service.LastErrorDataMap = this.lastErrorDataMap;
             this.proxy = new Proxy(application);
         }
 

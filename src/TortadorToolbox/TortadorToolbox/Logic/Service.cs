@@ -27,6 +27,8 @@ namespace Tortador.Toolbox.Logic
 
         private RemoteChange remoteFinish;
 
+        private Dictionary<string, object> lastErrorDataMap;
+
         public Service(Excel.Application application)
         {
 
@@ -662,6 +664,9 @@ namespace Tortador.Toolbox.Logic
 
                 errorDetail += "\n\nTraceback:\n" + string.Join("", messageTraceback);
                 
+                this.lastErrorDataMap["exception"] = errorMessage;
+                this.lastErrorDataMap["traceback"] = messageTraceback;
+
                 throw new Exception(
                     errorDetail
                     );
@@ -719,6 +724,14 @@ namespace Tortador.Toolbox.Logic
         	set
         	{
         		this.remoteFinish = value;
+        	}
+        }
+        
+        public Dictionary<string, object> LastErrorDataMap
+        {
+        	set
+        	{
+        		this.lastErrorDataMap = value;
         	}
         }
 	}
