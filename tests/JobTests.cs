@@ -104,6 +104,9 @@ namespace Tortador.Toolbox.Tests
             this.Run("set AK10 5");
             Assert.Equal(2.0, this.Cell("AK10"));
             Assert.Equal(new[] { "Aviso|O stock dos subprodutos não pode exceder a quantidade do produto." }, this.dialogs);
+            // 1001-2, that the server holds with no weight, gets the default weight
+            Assert.Equal("", this.Run("select AJ11", "set AJ11 2"));
+            Assert.Equal(1.0, this.Cell("AL11"));
         }
 
         [Fact]
@@ -122,13 +125,15 @@ namespace Tortador.Toolbox.Tests
         [Fact]
         public void InsertingAnInvoiceCreatesItsProductsPostsItAndUpdatesPrices()
         {
-            this.Run("select B3", "set B3 100", "set B4 FT-1", "select A9", "set A9 5001", "set B9 Pulseira prata", "set F9 3", "set Y9 15",
-                "select A10", "set A10 1001", "select AJ11", "set AJ11 9", "click create-purchase");
+            this.Run("select B3", "set B3 100", "set B4 FT-1", "set I4", "select A9", "set A9 5001", "set B9 Pulseira prata", "set F9 3", "set Y9 15",
+                "select A10", "set A10 1001", "set D10 2", "select AJ11", "set AJ11 9", "click create-purchase");
             Assert.Equal("Confirmação|Documento inserido com sucesso. Deseja limpar a folha?", this.dialogs[0]);
             long productId = (long)this.Records("products", "company_product_code:equals:5001")[0]["object_id"];
             long subproductId = (long)this.Records("sub_products", "company_product_code:equals:1001-9")[0]["object_id"];
             Dictionary<string, object> purchase = this.Records("purchases")[0];
             Assert.Equal("Invoice", ((JObject)purchase["document"])["_class"]);
+            double now = (DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
+            Assert.InRange((double)((JObject)purchase["purchase_transaction"])["date"], now - 60, now);
             JArray lines = (JArray)((JObject)purchase["purchase_transaction"])["purchase_lines"];
             Assert.Equal(new[] { productId, subproductId }, new[] { (long)lines[0]["merchandise"]["object_id"], (long)lines[1]["merchandise"]["object_id"] });
             Dictionary<string, object> inventoryLine = this.Records("inventory_lines", "merchandise:equals:" + productId, "functional_unit:equals:1")[0];
@@ -169,6 +174,13 @@ namespace Tortador.Toolbox.Tests
             Assert.Equal(0, this.Colour("A9"));
             Assert.Equal(0.0, this.Cell("B1"));
             Assert.Equal(DateTime.Now.ToOADate(), (double)this.Cell("I4"), 2);
+            // a reset that fails leaves the selection moves working
+            List<Range> selected = new List<Range>();
+            this.host.Application.SheetSelectionChange += (sheet, target) => selected.Add(target);
+            this.Run("sheet Configurações (pt.hive)", "set B11 Isenta", "sheet Facturas (pt.hive)", "click reset-sheet",
+                "sheet Configurações (pt.hive)", "set B11 Normal", "sheet Facturas (pt.hive)", "select C3");
+            Assert.Equal(new[] { "Erro|Classe de IVA não encontrada." }, this.dialogs);
+            Assert.Contains(selected, range => range.Row == 4 && range.Column == 2);
         }
 
         [Fact]

@@ -1,3 +1,6 @@
+using System.Net;
+using System.Text;
+using System.Threading;
 using Microsoft.Office.Interop.Excel;
 using Xunit;
 
@@ -18,10 +21,15 @@ namespace Tortador.Toolbox.Tests
             Assert.Equal(362.85, this.Cell("AI9"));
             // by quantity: the feitio per item is the cost, the discount comes off the gram price
             this.Run("select A10", "set A10 1002", "set U10 0.1", "set AD10 0.5");
-            Assert.Equal(2.7, this.Cell("T10"));
+            Assert.Equal(3.0, this.Cell("T10"));
+            Assert.Equal(2.7, this.Cell("W10"));
             Assert.Equal(120.0, this.Cell("AB10"));
             Assert.Equal(180.0, this.Cell("AF10"));
             Assert.Equal(221.4, this.Cell("AI10"));
+            // the metal value on the sale is that of one item
+            this.Run("set F10 2", "set Z10 1");
+            Assert.Equal(40.0, this.Cell("AA10"));
+            Assert.Equal(240.0, this.Cell("AF10"));
         }
 
         [Fact]
@@ -32,6 +40,26 @@ namespace Tortador.Toolbox.Tests
             Assert.NotEqual("expired", ((Range)TortadorToolbox.ConfigurationSheet.Cells[6, 2]).Value2);
             string output = this.Run("sheet Configurações (pt.hive)", "set B6 expired", "set B8 wrong", "sheet Facturas (pt.hive)", "set B3 200");
             Assert.StartsWith("error: Server threw AuthenticationError.", output);
+            // a server that refuses the session again after the login: the error, not another login
+            HttpListener refusing = new HttpListener();
+            int refusingPort = FreePort();
+            refusing.Prefixes.Add("http://127.0.0.1:" + refusingPort + "/");
+            refusing.Start();
+            new Thread(() =>
+            {
+                byte[] body = Encoding.UTF8.GetBytes("{\"exception\": {\"message\": \"expired\", \"exception_name\": \"ControllerValidationReasonFailed\", \"traceback\": []}}");
+                for (int refusal = 0; refusal < 2; refusal++)
+                {
+                    HttpListenerResponse response = refusing.GetContext().Response;
+                    response.StatusCode = 403;
+                    response.ContentLength64 = body.Length;
+                    response.OutputStream.Write(body, 0, body.Length);
+                    response.Close();
+                }
+                refusing.Close();
+            }).Start();
+            output = this.Run("sheet Configurações (pt.hive)", "set B4 " + refusingPort, "sheet Facturas (pt.hive)", "set B3 100");
+            Assert.StartsWith("error: Server threw ControllerValidationReasonFailed.", output);
         }
 
         [Fact]

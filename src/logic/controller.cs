@@ -149,7 +149,7 @@ namespace Tortador.Toolbox.Logic {
             long objectId = (long) remoteProduct["object_id"];
             string description = (string) remoteProduct["name"];
             string supplierReference = (string) remoteProduct["upc"];
-            double unitWeight = (double) remoteProduct["weight"];
+            double unitWeight = remoteProduct["weight"] == null ? 1.0 : (double) remoteProduct["weight"];
 
             Dictionary<string, object> remoteSubProductData = new Dictionary<string, object> {
                 { "object_id", objectId },
@@ -369,21 +369,23 @@ namespace Tortador.Toolbox.Logic {
                         if (storeObjectId != -1) {
                             double itemPrice = this.proxy.GetSubproductItemPrice(worksheet, rowIndex);
                             Dictionary<string, object> remoteInventoryLine = this.service.GetInventoryLine(subproductObjectId.ToString(), storeObjectId.ToString());
-                            JObject retailPrice = (JObject) remoteInventoryLine["retail_price"];
-                            retailPrice["value"] = (double) itemPrice;
-                            long objectId = (long) remoteInventoryLine["object_id"];
-                            string objectIdStr = objectId.ToString();
+                            if (remoteInventoryLine != null) {
+                                JObject retailPrice = (JObject) remoteInventoryLine["retail_price"];
+                                retailPrice["value"] = (double) itemPrice;
+                                long objectId = (long) remoteInventoryLine["object_id"];
+                                string objectIdStr = objectId.ToString();
 
-                            Dictionary<string, object> remoteInventoryLineData = new Dictionary<string, object> {
-                                { "object_id", objectId },
-                                { "retail_price", retailPrice }
-                            };
+                                Dictionary<string, object> remoteInventoryLineData = new Dictionary<string, object> {
+                                    { "object_id", objectId },
+                                    { "retail_price", retailPrice }
+                                };
 
-                            Dictionary<string, object> remotePayload = new Dictionary<string, object> {
-                                { "inventory_line", remoteInventoryLineData }
-                            };
+                                Dictionary<string, object> remotePayload = new Dictionary<string, object> {
+                                    { "inventory_line", remoteInventoryLineData }
+                                };
 
-                            this.service.UpdateInventoryLine(objectIdStr, remotePayload);
+                                this.service.UpdateInventoryLine(objectIdStr, remotePayload);
+                            }
                         }
                     }
                 } else {
@@ -900,11 +902,10 @@ namespace Tortador.Toolbox.Logic {
                 return -1;
             }
             bool inMap = this.supplierMap.ContainsKey(supplierId);
-            if (!inMap) {
-                this.GetSupplier(worksheet, supplierId);
+            Dictionary<string, object> remoteSupplier = inMap ? this.supplierMap[supplierId] : this.GetSupplier(worksheet, supplierId);
+            if (remoteSupplier == null) {
+                return -1;
             }
-
-            Dictionary<string, object> remoteSupplier = this.supplierMap[supplierId];
             long remoteSupplierId = (long) remoteSupplier["object_id"];
             return remoteSupplierId;
         }
@@ -1329,11 +1330,11 @@ namespace Tortador.Toolbox.Logic {
             if (pricingTypeName == "Peso") {
                 double priceFeitioGram = this.proxy.GetPriceFeitioGram(worksheet, range.Row);
                 double totalWeight = this.proxy.GetTotalWeight(worksheet, range.Row);
-                priceFeitioDiscountPercentage = 1 - priceTotalFeitio / (priceFeitioGram * totalWeight);
+                priceFeitioDiscountPercentage = priceFeitioGram * totalWeight > 0 ? 1 - priceTotalFeitio / (priceFeitioGram * totalWeight) : 1;
             } else {
                 int quantity = this.proxy.GetQuantity(worksheet, range.Row);
                 double priceFeitioItem = this.proxy.GetPriceFeitioItem(worksheet, range.Row);
-                priceFeitioDiscountPercentage = 1 - priceTotalFeitio / (priceFeitioItem * quantity);
+                priceFeitioDiscountPercentage = priceFeitioItem * quantity > 0 ? 1 - priceTotalFeitio / (priceFeitioItem * quantity) : 1;
             }
             this.proxy.SetPriceFeitioDiscountPercentage(worksheet, range.Row, priceFeitioDiscountPercentage);
             this.CalculatePurchase(worksheet, range.Row);
@@ -1784,7 +1785,9 @@ namespace Tortador.Toolbox.Logic {
             this.lockMarginMap[worksheet.Name + rowIndex] = false;
 
             // loads the store inventory line
-            this.PopulateStore(worksheet, rowIndex, this.lastStoreId);
+            if (this.lastStoreId != null) {
+                this.PopulateStore(worksheet, rowIndex, this.lastStoreId);
+            }
         }
 
         private void PopulateSubproduct(Excel.Worksheet worksheet, Excel.Range range) {
@@ -1976,11 +1979,11 @@ namespace Tortador.Toolbox.Logic {
             double priceFeitioItem = 0.0;
             if (this.lockPriceFeitioItemMap[worksheet.Name + rowIndex]) {
                 priceFeitioItem = this.proxy.GetPriceFeitioItem(worksheet, rowIndex);
-                priceFeitioWithDiscount = unitWeight > 0 ? priceFeitioItem / unitWeight : 0;
-                priceFeitioWithDiscount = Util.RoundCurrency(priceFeitioWithDiscount);
-                priceFeitioDiscount = priceFeitioWithDiscount * discountDecimal;
+                priceFeitioGram = unitWeight > 0 ? priceFeitioItem / unitWeight : 0;
+                priceFeitioGram = Util.RoundCurrency(priceFeitioGram);
+                priceFeitioDiscount = priceFeitioGram * discountDecimal;
                 priceFeitioDiscount = Util.RoundCurrency(priceFeitioDiscount);
-                priceFeitioGram = priceFeitioWithDiscount - priceFeitioDiscount;
+                priceFeitioWithDiscount = priceFeitioGram - priceFeitioDiscount;
             } else {
                 priceFeitioGram = this.proxy.GetPriceFeitioGram(worksheet, rowIndex);
                 priceFeitioItem = priceFeitioGram * unitWeight;
@@ -1992,7 +1995,7 @@ namespace Tortador.Toolbox.Logic {
             double priceTotalFeitioDiscount = priceFeitioWithDiscount * totalWeight;
             priceTotalFeitioDiscount = Util.RoundCurrency(priceTotalFeitioDiscount);
 
-            double metalValue = quotation * totalWeight;
+            double metalValue = quotation * unitWeight;
             metalValue = Util.RoundCurrency(metalValue);
 
             double purchaseCost = priceFeitioItem;
@@ -2165,6 +2168,7 @@ namespace Tortador.Toolbox.Logic {
 
             Graphics graphics = Graphics.FromImage(printscreen as Image);
             graphics.CopyFromScreen(Screen.PrimaryScreen.Bounds.X, Screen.PrimaryScreen.Bounds.Y, 0, 0, Screen.PrimaryScreen.Bounds.Size, CopyPixelOperation.SourceCopy);
+            graphics.Dispose();
 
             string tempPath = Path.GetTempPath();
             string fileName = "excel_addin_business_data_bug_report.png";
@@ -2172,6 +2176,7 @@ namespace Tortador.Toolbox.Logic {
             string uniqueFilePath = Util.GetUniqueFilePath(filePath);
 
             printscreen.Save(uniqueFilePath, ImageFormat.Png);
+            printscreen.Dispose();
 
             return uniqueFilePath;
         }
@@ -2243,9 +2248,13 @@ namespace Tortador.Toolbox.Logic {
             }
 
             smtpClient.Credentials = new System.Net.NetworkCredential(smtpUsername, smtpPassword);
-            smtpClient.Send(mail);
-
-            attachment.Dispose();
+            try {
+                smtpClient.Send(mail);
+            } finally {
+                attachment.Dispose();
+                mail.Dispose();
+                smtpClient.Dispose();
+            }
         }
 
         public void ResetSheet() {
@@ -2272,6 +2281,7 @@ namespace Tortador.Toolbox.Logic {
             } catch (Exception e) {
                 System.Windows.Forms.MessageBox.Show(e.Message, strings.Error, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 this.proxy.SetStatus(worksheet, null);
+                this.proxy.IgnoreSelectionChange = false;
             }
         }
 

@@ -67,7 +67,13 @@ namespace Tortador.Toolbox.Logic
 
         public DateTime GetDate(Worksheet worksheet)
         {
-            double serialDate = double.Parse(((Range)worksheet.Cells[4, 9]).Value2.ToString().Trim());
+            object dateValue = ((Range)worksheet.Cells[4, 9]).Value2;
+            if (dateValue == null)
+            {
+                // an empty date cell is the date that "=NOW()" gives
+                return DateTime.Now;
+            }
+            double serialDate = double.Parse(dateValue.ToString().Trim());
             DateTime date = Util.ConvertToDateTime(serialDate);
             return date;
         }
@@ -623,8 +629,14 @@ namespace Tortador.Toolbox.Logic
         public void SetCellValue(Worksheet worksheet, int rowIndex, int columnIndex, Object value)
         {
             this.ignoreChange = true;
-            worksheet.Cells[rowIndex, columnIndex] = value;
-            this.ignoreChange = false;
+            try
+            {
+                worksheet.Cells[rowIndex, columnIndex] = value;
+            }
+            finally
+            {
+                this.ignoreChange = false;
+            }
         }
 
         public void SetCellError(Worksheet worksheet, int rowIndex, int columnIndex, bool error)

@@ -29,6 +29,8 @@ namespace Tortador.Toolbox.Logic
 
         private Dictionary<string, object> lastErrorDataMap;
 
+        private bool relogging = false;
+
         public Service(Excel.Application application)
         {
 
@@ -498,11 +500,6 @@ namespace Tortador.Toolbox.Logic
             
             string sessionId = Configuration.GetSessionId(configurationSheet);
             
-            if (this.remoteStart != null)
-            {
-            	this.remoteStart(message, identifier);
-            }
-
             HttpWebRequest request = null;
             string urlWithParams = null;
 
@@ -545,6 +542,11 @@ namespace Tortador.Toolbox.Logic
 
             request.Timeout = -1;
 
+            if (this.remoteStart != null)
+            {
+            	this.remoteStart(message, identifier);
+            }
+
             try
             {
                 
@@ -567,13 +569,22 @@ namespace Tortador.Toolbox.Logic
                     throw;
                 }
 
-                //Treat first exceptions, for example, relog before try again in case of token expiration
-                this.HandleWebException(
-                    exception
-                    );
+                try
+                {
 
-                //Call for data again after exception be treated
-                return this.FetchRemoteData(url, parameters, method, message, identifier);
+                    //Treat first exceptions, for example, relog before try again in case of token expiration
+                    this.HandleWebException(
+                        exception
+                        );
+
+                    //Call for data again after exception be treated
+                    return this.FetchRemoteData(url, parameters, method, message, identifier);
+
+                }
+                finally
+                {
+                    this.relogging = false;
+                }
 
             }
             finally
@@ -605,6 +616,9 @@ namespace Tortador.Toolbox.Logic
             Stream stream = exception.Response.GetResponseStream();
             StreamReader reader = new StreamReader(stream, Encoding.UTF8);
             string message = reader.ReadToEnd();
+            reader.Close();
+            stream.Close();
+            exception.Response.Close();
             Dictionary<string, object> bodyMessage = JsonConvert.DeserializeObject<Dictionary<string, object>>(
                 message
                 );
@@ -614,10 +628,12 @@ namespace Tortador.Toolbox.Logic
             string exceptionName = (string)exceptionMessage["exception_name"];
             Newtonsoft.Json.Linq.JArray traceback = (Newtonsoft.Json.Linq.JArray)exceptionMessage["traceback"];
 
-            if (exceptionName == "ControllerValidationReasonFailed")
+            if (exceptionName == "ControllerValidationReasonFailed" && !this.relogging)
             {
 
                 //Need relog
+                //Once only: a login, or the call tried again, that is refused as well throws below
+                this.relogging = true;
 
                 Dictionary<string, object> loginMessage = this.Login();
 
