@@ -43,10 +43,10 @@ namespace Tortador.Toolbox.Logic
             return purchaseIdFirstPart == null ? null : purchaseIdFirstPart.ToString().Trim();
         }
 
-        public string GetInvoiceIdSecondPart(Worksheet worksheet)
+        public string GetPurchaseIdSecondPart(Worksheet worksheet)
         {
-            object invoiceIdSecondPart = ((Range)worksheet.Cells[4, 3]).Value2;
-            return invoiceIdSecondPart == null ? null : invoiceIdSecondPart.ToString().Trim();
+            object purchaseIdSecondPart = ((Range)worksheet.Cells[4, 3]).Value2;
+            return purchaseIdSecondPart == null ? null : purchaseIdSecondPart.ToString().Trim();
         }
 
         public string GetPaymentTypeId(Worksheet worksheet)

@@ -220,13 +220,13 @@ namespace Tortador.Toolbox.Logic
         }
 
         public Dictionary<string, object> CreateSubproduct(
-            Dictionary<string, object> suproductPayload
+            Dictionary<string, object> subproductPayload
             )
         {
 
             return this.PostItem(
                 "tortador/sub_products.json",
-                suproductPayload
+                subproductPayload
                 );
 
         }

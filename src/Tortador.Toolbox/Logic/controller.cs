@@ -24,7 +24,7 @@ namespace Tortador.Toolbox.Logic {
         private Dictionary<string, bool> lockSubproductItemPriceMap = new Dictionary<string, bool>();
         private Dictionary<string, bool> lockSalePriceVatMap = new Dictionary<string, bool>();
         private Dictionary<string, bool> lockMarginMap = new Dictionary<string, bool>();
-        private Dictionary<string, bool> formatedRowsMap = new Dictionary<string, bool>();
+        private Dictionary<string, bool> formattedRowsMap = new Dictionary<string, bool>();
         private Service service;
         private Proxy proxy;
         private double lastQuotation = 0.0;
@@ -637,7 +637,7 @@ namespace Tortador.Toolbox.Logic {
             int productQuantity = this.proxy.GetQuantity(worksheet, rowIndex);
             double productUnitWeight = this.proxy.GetUnitWeight(worksheet, rowIndex);
             double productUnitPrice = this.proxy.GetUnitPrice(worksheet, rowIndex);
-            double unitFinalPrice = this.proxy.GetPriceFeitioDiscount(worksheet, rowIndex);
+            double priceFeitioDiscount = this.proxy.GetPriceFeitioDiscount(worksheet, rowIndex);
             string pricingTypeName = this.proxy.GetPricingType(worksheet, rowIndex);
             string pricingTypeId = PricingTypeNameToId(pricingTypeName);
             double totalVat = this.proxy.GetVat(worksheet, rowIndex);
@@ -645,9 +645,9 @@ namespace Tortador.Toolbox.Logic {
             // calculates the unit_discount according to the pricing type of the parent product
             double lineUnitDiscount;
             if (pricingTypeId == "quantity") {
-                lineUnitDiscount = unitFinalPrice;
+                lineUnitDiscount = priceFeitioDiscount;
             } else {
-                lineUnitDiscount = productUnitWeight * unitFinalPrice;
+                lineUnitDiscount = productUnitWeight * priceFeitioDiscount;
                 lineUnitDiscount = Util.RoundCurrency(lineUnitDiscount);
             }
 
@@ -676,7 +676,7 @@ namespace Tortador.Toolbox.Logic {
             // uses the parent product values to account for pricing_type and unit_price
             Dictionary<string, object> purchaseLineData = this.GetProductPurchaseLine(worksheet, productRowIndex);
             string pricingTypeName = this.proxy.GetPricingType(worksheet, productRowIndex);
-            double unitFinalPrice = this.proxy.GetPriceFeitioDiscount(worksheet, productRowIndex);
+            double priceFeitioDiscount = this.proxy.GetPriceFeitioDiscount(worksheet, productRowIndex);
             double vatPercentage = this.proxy.GetVatPercentage(worksheet, productRowIndex);
             string pricingTypeId = PricingTypeNameToId(pricingTypeName);
 
@@ -688,9 +688,9 @@ namespace Tortador.Toolbox.Logic {
             // calculates the unit_discount according to the pricing type of the parent product
             double lineUnitDiscount;
             if (pricingTypeId == "quantity") {
-                lineUnitDiscount = unitFinalPrice;
+                lineUnitDiscount = priceFeitioDiscount;
             } else {
-                lineUnitDiscount = subproductUnitWeight * unitFinalPrice;
+                lineUnitDiscount = subproductUnitWeight * priceFeitioDiscount;
                 lineUnitDiscount = Util.RoundCurrency(lineUnitDiscount);
             }
             subproductUnitPrice = subproductUnitPrice - lineUnitDiscount;
@@ -1179,8 +1179,8 @@ namespace Tortador.Toolbox.Logic {
 
         private void OnTotalsDocumentChange(Excel.Worksheet worksheet, Excel.Range range) {
             double totalsDocument = this.proxy.GetTotalsDocument(worksheet);
-            double totalsSalePrince = this.proxy.GetTotalsSalePrice(worksheet);
-            double totalSalePriceWithVat = (1 + this.defaultVatPercentage) * totalsSalePrince;
+            double totalsSalePrice = this.proxy.GetTotalsSalePrice(worksheet);
+            double totalSalePriceWithVat = (1 + this.defaultVatPercentage) * totalsSalePrice;
             double totalsDiscountPercentage = totalSalePriceWithVat > 0 ? 1 - totalsDocument / totalSalePriceWithVat : 1;
             this.proxy.SetTotalsDiscountPercentage(worksheet, totalsDiscountPercentage);
             this.CalculateTotals(worksheet);
@@ -1346,8 +1346,8 @@ namespace Tortador.Toolbox.Logic {
             string pricingTypeName = this.proxy.GetPricingType(worksheet, range.Row);
             if (pricingTypeName == "Peso") {
                 double priceFeitioGram = this.proxy.GetPriceFeitioGram(worksheet, range.Row);
-                double priceFeitioItemWithDiscount = unitWeight * priceFeitioGram;
-                double priceFeitioDiscountPercentage = priceFeitioItemWithDiscount > 0 ? 1 - priceFeitioItem / priceFeitioItemWithDiscount : 1;
+                double priceFeitioItemWithoutDiscount = unitWeight * priceFeitioGram;
+                double priceFeitioDiscountPercentage = priceFeitioItemWithoutDiscount > 0 ? 1 - priceFeitioItem / priceFeitioItemWithoutDiscount : 1;
                 this.proxy.SetPriceFeitioDiscountPercentage(worksheet, range.Row, priceFeitioDiscountPercentage);
             } else {
                 double priceFeitioGram = unitWeight > 0 ? priceFeitioItem / unitWeight : 0;
@@ -1586,9 +1586,9 @@ namespace Tortador.Toolbox.Logic {
          */
 
         public void SelectCellAfterSelectionChange(Excel.Worksheet worksheet, Excel.Range range) {
-            if (range.Row >= 9 && !this.formatedRowsMap.ContainsKey(worksheet.Name + range.Row)) {
+            if (range.Row >= 9 && !this.formattedRowsMap.ContainsKey(worksheet.Name + range.Row)) {
                 this.FormatRow(worksheet, range.Row);
-                this.formatedRowsMap[worksheet.Name + range.Row] = true;
+                this.formattedRowsMap[worksheet.Name + range.Row] = true;
             }
 
             if (this.storeMap.Count == 0) {
@@ -2065,22 +2065,22 @@ namespace Tortador.Toolbox.Logic {
             } else {
                 double priceFeitioWithDiscount = this.proxy.GetPriceFeitioWithDiscount(worksheet, rowIndex);
                 double quotation = this.proxy.GetQuotation(worksheet, rowIndex);
-                double unitWeigth = this.proxy.GetUnitWeight(worksheet, rowIndex);
-                pricingTypeUnitCostWithoutVat = (priceFeitioWithDiscount + quotation) * unitWeigth;
+                double unitWeight = this.proxy.GetUnitWeight(worksheet, rowIndex);
+                pricingTypeUnitCostWithoutVat = (priceFeitioWithDiscount + quotation) * unitWeight;
             }
             pricingTypeUnitCostWithoutVat = Util.RoundCurrency(pricingTypeUnitCostWithoutVat);
             this.proxy.SetSalePurchaseCost(worksheet, rowIndex, pricingTypeUnitCostWithoutVat);
 
-            double salePrice = this.proxy.GetMargin(worksheet, rowIndex);
+            double margin = this.proxy.GetMargin(worksheet, rowIndex);
             double marginPercentage = 0.0;
             if (!this.lockMarginMap.ContainsKey(worksheet.Name + rowIndex) || !this.lockMarginMap[worksheet.Name + rowIndex]) {
                 marginPercentage = this.proxy.GetMarginPercentage(worksheet, rowIndex);
-                salePrice = pricingTypeUnitCostWithoutVat * marginPercentage;
-                salePrice = Util.RoundCurrency(salePrice);
-                this.proxy.SetMargin(worksheet, rowIndex, salePrice);
+                margin = pricingTypeUnitCostWithoutVat * marginPercentage;
+                margin = Util.RoundCurrency(margin);
+                this.proxy.SetMargin(worksheet, rowIndex, margin);
             }
 
-            double saleTotalPrice = pricingTypeUnitCostWithoutVat + salePrice;
+            double saleTotalPrice = pricingTypeUnitCostWithoutVat + margin;
             this.proxy.SetSalePrice(worksheet, rowIndex, saleTotalPrice);
 
             double vatPercentage = this.proxy.GetVatPercentage(worksheet, rowIndex);
@@ -2187,9 +2187,9 @@ namespace Tortador.Toolbox.Logic {
                 if (bugReportSender == null) {
                     bugReportSender = "Support Problems <problems@support.example>";
                 }
-                string[] bugReportreceivers = Configuration.GetBugReportReceivers(TortadorToolbox.ConfigurationSheet);
-                if (bugReportreceivers.Length == 0) {
-                    bugReportreceivers = Settings.DEFAULT_BUG_REPORT_RECEIVER;
+                string[] bugReportReceivers = Configuration.GetBugReportReceivers(TortadorToolbox.ConfigurationSheet);
+                if (bugReportReceivers.Length == 0) {
+                    bugReportReceivers = Settings.DEFAULT_BUG_REPORT_RECEIVER;
                 }
 
                 string exceptionDetails = this.GetLastExceptionDetails();
@@ -2199,7 +2199,7 @@ namespace Tortador.Toolbox.Logic {
                     bugReportSenderEmail,
                     bugDescription,
                     exceptionDetails);
-                this.SendEmail(bugReportSender, bugReportreceivers, "Business Data Excel Addin Bug Report", messageBody, screenshotFilePath);
+                this.SendEmail(bugReportSender, bugReportReceivers, "Business Data Excel Addin Bug Report", messageBody, screenshotFilePath);
             } catch (Exception e) {
                 System.Windows.Forms.MessageBox.Show(e.Message, strings.Error, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
@@ -2265,7 +2265,7 @@ namespace Tortador.Toolbox.Logic {
                 this.lastStoreId = null;
                 this.lastQuotation = 0.0;
                 this.defaultVatPercentage = 0.0;
-                this.formatedRowsMap.Clear();
+                this.formattedRowsMap.Clear();
                 this.lockSubproductItemPriceMap.Clear();
                 this.lockPriceFeitioGramMap.Clear();
                 this.lockPriceFeitioItemMap.Clear();
