@@ -282,8 +282,7 @@ namespace Tortador.Toolbox.Logic
 
             string url = string.Format(
                 "tortador/products/{0}/print_label.binie",
-                productId,
-                storeId
+                productId
                 );
 
             return this.GetRemoteData(
@@ -307,8 +306,7 @@ namespace Tortador.Toolbox.Logic
 
             string url = string.Format(
                 "tortador/sub_products/{0}/print_label.binie",
-                subproductId,
-                storeId
+                subproductId
             );
 
             return this.GetRemoteData(
@@ -698,7 +696,7 @@ namespace Tortador.Toolbox.Logic
 
             if (value == null)
             {
-                return (string)value;
+                return null;
             }
 
             return value.ToString().Trim();
@@ -710,14 +708,12 @@ namespace Tortador.Toolbox.Logic
 
             Excel.Worksheet configurationSheet = (Excel.Worksheet)this.application.Sheets["Configurações (pt.hive)"];
 
-            string prefix, host, port, path, username, password;
+            string prefix, host, port, path;
 
             prefix = Configuration.GetPrefix(configurationSheet);
             host = Configuration.GetHost(configurationSheet);
             port = Configuration.GetPort(configurationSheet);
             path = Configuration.GetPath(configurationSheet);
-            username = Configuration.GetUsername(configurationSheet);
-            password = Configuration.GetPassword(configurationSheet);
 
             string url;
 

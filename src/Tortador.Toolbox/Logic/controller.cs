@@ -302,10 +302,10 @@ namespace Tortador.Toolbox.Logic {
                         JObject metadata = (JObject) remoteProductData["metadata"];
                         metadata = metadata == null ? new JObject() : metadata;
                         metadata["pricing_type"] = pricingTypeId;
-                        metadata["unit_price"] = (double) unitPrice;
-                        metadata["price_feitio_gram"] = (double) priceFeitioGram;
-                        metadata["price_feitio_item"] = (double) priceFeitioItem;
-                        metadata["quotation"] = (double) quotation;
+                        metadata["unit_price"] = unitPrice;
+                        metadata["price_feitio_gram"] = priceFeitioGram;
+                        metadata["price_feitio_item"] = priceFeitioItem;
+                        metadata["quotation"] = quotation;
                         long objectId = (long) remoteProductData["object_id"];
                         string objectIdStr = objectId.ToString();
 
@@ -342,8 +342,8 @@ namespace Tortador.Toolbox.Logic {
                             if (remoteInventoryLine != null) {
                                 JObject price = (JObject) remoteInventoryLine["price"];
                                 JObject retailPrice = (JObject) remoteInventoryLine["retail_price"];
-                                price["value"] = (double) salePrice;
-                                retailPrice["value"] = (double) salePriceVat;
+                                price["value"] = salePrice;
+                                retailPrice["value"] = salePriceVat;
                                 long objectId = (long) remoteInventoryLine["object_id"];
                                 string objectIdStr = objectId.ToString();
 
@@ -371,7 +371,7 @@ namespace Tortador.Toolbox.Logic {
                             Dictionary<string, object> remoteInventoryLine = this.service.GetInventoryLine(subproductObjectId.ToString(), storeObjectId.ToString());
                             if (remoteInventoryLine != null) {
                                 JObject retailPrice = (JObject) remoteInventoryLine["retail_price"];
-                                retailPrice["value"] = (double) itemPrice;
+                                retailPrice["value"] = itemPrice;
                                 long objectId = (long) remoteInventoryLine["object_id"];
                                 string objectIdStr = objectId.ToString();
 
@@ -463,7 +463,6 @@ namespace Tortador.Toolbox.Logic {
             double totalsSalePrice = this.proxy.GetTotalsSalePrice(worksheet);
             double totalsDiscountPercentage = this.proxy.GetTotalsDiscountPercentage(worksheet);
             double totalsSalePriceWithDiscount = this.proxy.GetTotalsSalePriceWithDiscount(worksheet);
-            double totalsVat = this.proxy.GetTotalsVat(worksheet);
             string supplierId = this.proxy.GetSupplierId(worksheet);
             if (supplierId == null) {
                 throw new Exception(strings.NoSupplier);
@@ -552,7 +551,6 @@ namespace Tortador.Toolbox.Logic {
             double totalsSalePrice = this.proxy.GetTotalsSalePrice(worksheet);
             double totalsDiscountPercentage = this.proxy.GetTotalsDiscountPercentage(worksheet);
             double totalsSalePriceWithDiscount = this.proxy.GetTotalsSalePriceWithDiscount(worksheet);
-            double totalsVat = this.proxy.GetTotalsVat(worksheet);
             string supplierId = this.proxy.GetSupplierId(worksheet);
             if (supplierId == null) {
                 throw new Exception(strings.NoSupplier);
@@ -640,7 +638,6 @@ namespace Tortador.Toolbox.Logic {
             double priceFeitioDiscount = this.proxy.GetPriceFeitioDiscount(worksheet, rowIndex);
             string pricingTypeName = this.proxy.GetPricingType(worksheet, rowIndex);
             string pricingTypeId = PricingTypeNameToId(pricingTypeName);
-            double totalVat = this.proxy.GetVat(worksheet, rowIndex);
 
             // calculates the unit_discount according to the pricing type of the parent product
             double lineUnitDiscount;
@@ -677,7 +674,6 @@ namespace Tortador.Toolbox.Logic {
             Dictionary<string, object> purchaseLineData = this.GetProductPurchaseLine(worksheet, productRowIndex);
             string pricingTypeName = this.proxy.GetPricingType(worksheet, productRowIndex);
             double priceFeitioDiscount = this.proxy.GetPriceFeitioDiscount(worksheet, productRowIndex);
-            double vatPercentage = this.proxy.GetVatPercentage(worksheet, productRowIndex);
             string pricingTypeId = PricingTypeNameToId(pricingTypeName);
 
             double subproductsStock = this.proxy.GetSubproductStock(worksheet, rowIndex);
@@ -1381,7 +1377,6 @@ namespace Tortador.Toolbox.Logic {
 
         private void OnSalePriceChange(Excel.Worksheet worksheet, Excel.Range range) {
             double salePurchaseCost = this.proxy.GetSalePurchaseCost(worksheet, range.Row);
-            double margin = this.proxy.GetMargin(worksheet, range.Row);
             double salePrice = this.proxy.GetSalePrice(worksheet, range.Row);
             double marginPercentage = salePurchaseCost > 0 ? salePrice / salePurchaseCost - 1 : 0;
             this.proxy.SetMarginPercentage(worksheet, range.Row, marginPercentage);
@@ -1562,7 +1557,6 @@ namespace Tortador.Toolbox.Logic {
 
             double subproductItemPrice = this.proxy.GetSubproductItemPrice(worksheet, range.Row);
             double subproductCost = this.proxy.GetSubproductCost(worksheet, range.Row);
-            double subproductUnitWeight = this.proxy.GetSubproductItemWeight(worksheet, range.Row);
             double parentVatPercentage = this.proxy.GetVatPercentage(worksheet, parentRowIndex);
             string pricingTypeName = this.proxy.GetPricingType(worksheet, parentRowIndex);
 
@@ -1723,7 +1717,6 @@ namespace Tortador.Toolbox.Logic {
             this.SetRangeEnabled((Excel.Range) worksheet.Cells[rowIndex, 2], false);
             this.SetProductDetailsSectionEnabled(worksheet, rowIndex, false);
 
-            long objectId = (long) productTypeData["object_id"];
             string description = (string) productTypeData["description"];
             string pricingType = (string) productTypeData["pricing_type"];
             int quantity = (int) productTypeData["quantity"];
@@ -1812,7 +1805,6 @@ namespace Tortador.Toolbox.Logic {
             this.SetSaleSectionEnabled(worksheet, range.Row, false);
             this.SetRangeEnabled((Excel.Range) worksheet.Cells[range.Row, 39], false);
 
-            int productQuantity = this.proxy.GetQuantity(worksheet, parentRowIndex);
             double productUnitWeight = this.proxy.GetUnitWeight(worksheet, parentRowIndex);
             double productSalePurchaseCost = this.proxy.GetSalePurchaseCost(worksheet, parentRowIndex);
             double productMarginPercentage = this.proxy.GetMarginPercentage(worksheet, parentRowIndex);
@@ -1852,7 +1844,6 @@ namespace Tortador.Toolbox.Logic {
                 return;
             }
             double salePurchaseCost = this.proxy.GetSalePurchaseCost(worksheet, rowIndex);
-            double vatPercentage = this.proxy.GetVatPercentage(worksheet, rowIndex);
 
             JObject price = (JObject) inventoryLine["price"];
             JObject retailPrice = (JObject) inventoryLine["retail_price"];
@@ -1940,7 +1931,6 @@ namespace Tortador.Toolbox.Logic {
             double unitWeight = this.proxy.GetUnitWeight(worksheet, rowIndex);
             double totalWeight = quantity * unitWeight;
             this.proxy.SetTotalWeight(worksheet, rowIndex, totalWeight);
-            string pricingType = this.proxy.GetPricingType(worksheet, rowIndex);
 
             double totalPrice = unitPrice * quantity;
             totalPrice = Util.RoundCurrency(totalPrice);
@@ -2166,7 +2156,7 @@ namespace Tortador.Toolbox.Logic {
             Rectangle screenBounds = Screen.PrimaryScreen.Bounds;
             Bitmap printscreen = new Bitmap(screenBounds.Width, Screen.PrimaryScreen.Bounds.Height, PixelFormat.Format32bppArgb);
 
-            Graphics graphics = Graphics.FromImage(printscreen as Image);
+            Graphics graphics = Graphics.FromImage(printscreen);
             graphics.CopyFromScreen(Screen.PrimaryScreen.Bounds.X, Screen.PrimaryScreen.Bounds.Y, 0, 0, Screen.PrimaryScreen.Bounds.Size, CopyPixelOperation.SourceCopy);
             graphics.Dispose();
 
