@@ -1,7 +1,5 @@
 using System.Security.Cryptography.X509Certificates;
 using System.Net;
-using System.Net.Security;
-using Microsoft.Win32;
 
 namespace Tortador.Toolbox
 {

@@ -1,6 +1,5 @@
 using Microsoft.Office.Interop.Excel;
 using System;
-using Tortador.Toolbox.Logic;
 
 namespace Tortador.Toolbox.Logic
 {

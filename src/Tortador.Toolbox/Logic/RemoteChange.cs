@@ -1,5 +1,3 @@
-using Microsoft.Office.Interop.Excel;
-
 namespace Tortador.Toolbox.Logic
 {
     public delegate void RemoteChange(string message, string identifier);

@@ -12,8 +12,6 @@ using System.IO;
 
 using Newtonsoft.Json;
 
-using Tortador.Toolbox.Logic;
-
 using Tortador.Toolbox.Resources;
 
 namespace Tortador.Toolbox.Logic

@@ -1,10 +1,8 @@
 using System;
 using System.IO;
-using System.Net;
 using System.Net.Mail;
 using System.Drawing;
 using System.Drawing.Imaging;
-using System.Windows;
 using System.Windows.Forms;
 using System.Collections.Generic;
 using Excel = Microsoft.Office.Interop.Excel;
